@@ -254,6 +254,10 @@ namespace MEPFabricationOpenJob
                                                 else
                                                     results = "Fabrication job imported successfully.";
 
+                                                // The import has committed, so each hanger can be
+                                                // placed on its host in a transaction of its own.
+                                                AssociateHangers(ImportJobCommand.Doc, out string hangerResults);
+                                                sResults += hangerResults;
                                                 result = Result.Succeeded;
                                                 break;
                                             default:
