@@ -124,7 +124,7 @@ namespace MEPFabricationOpenJob
         /// <summary>
         /// These statics carry state from the preprocessor to Execute and to the log writer.
         /// Execute resets both counters at the start of each run. The loggers are cleared only
-        /// after a log file is written.
+        /// when a log file is written or fails to be written.
         /// </summary>
         public static int OpenJobFailureCount { get; set; }
         public static int OpenJobWarningCount { get; set; }
@@ -670,8 +670,8 @@ namespace MEPFabricationOpenJob
         }
 
         /// <summary>
-        /// Writes the log to the chosen path and then opens it with the shell's default handler for
-        /// .html. Cancelling the dialog writes nothing, so the loggers stay filled.
+        /// Writes the log to the chosen path and, once written, opens it with the shell's default
+        /// handler for .html. Cancelling the dialog writes nothing, so the loggers stay filled.
         /// </summary>
         public static void PromptUserForLogFile(string projectName)
         {
@@ -687,15 +687,15 @@ namespace MEPFabricationOpenJob
             };
             if (saveLogFile.ShowDialog(Control.FromHandle(Process.GetCurrentProcess().MainWindowHandle)) == System.Windows.Forms.DialogResult.OK)
             {
-                WriteErrorWarningLogToFile(projectName, saveLogFile.FileName);
-                Process.Start(saveLogFile.FileName);
+                if (WriteErrorWarningLogToFile(projectName, saveLogFile.FileName))
+                    Process.Start(saveLogFile.FileName);
             }
         }
 
         /// <summary>
         /// Fills the HTML template resource and writes it. An empty path means a timestamped file
-        /// in a Log folder next to this assembly. Returns false on any exception, and the loggers
-        /// are cleared only after a successful write.
+        /// in a Log folder next to this assembly. On any exception it tells the user and returns
+        /// false. Either way the loggers are cleared.
         /// </summary>
         public static bool WriteErrorWarningLogToFile(String projectName, String logFilePath)
         {
@@ -739,8 +739,7 @@ namespace MEPFabricationOpenJob
                             "<td>" + error.Count + "</td></tr>");
                     }
 
-                    HtmlText = HtmlText.Replace("placeholder-errors", sbErrors + "</table>");
-                    HtmlText = HtmlText + "</table><br/><br/>";
+                    HtmlText = HtmlText.Replace("placeholder-errors", sbErrors + "</table><br/><br/>");
                 }
                 else
                     HtmlText = HtmlText.Replace("placeholder-errors", string.Empty);
@@ -772,7 +771,10 @@ namespace MEPFabricationOpenJob
             }
             catch (Exception ex)
             {
-
+                ClearErrorLog();
+                TaskDialog tdLog = new TaskDialog("Log File");
+                tdLog.MainInstruction = "The log file could not be written: " + ex.Message;
+                tdLog.Show();
             }
 
             return blnRet;

@@ -135,6 +135,7 @@ namespace MEPFabricationOpenJob.Tests
             Assert.Contains("<title>Fabrication Import Log - " + doc.Title + "</title>", log);
             Assert.Contains("<td>Duct</td><td>Supply Air</td><td>The straight has no length.</td><td>2</td></tr></table>", log);
             Assert.Equal(2, Regex.Matches(log, "<td>Duct</td><td>Supply Air</td><td>Identical parts stand in the same place.</td><td>\\d+</td>").Count);
+            Assert.EndsWith("</html>", log.TrimEnd());
         }
 
         [Fact]
@@ -151,6 +152,10 @@ namespace MEPFabricationOpenJob.Tests
             Assert.Contains("<td>Hanger</td><td>Supply Air</td><td>Loose</td><td>7</td>", log);
             Assert.Empty(ImportJobCommand.ErrorLogger);
             Assert.Empty(ImportJobCommand.WarningLogger);
+
+            ImportJobCommand.WriteErrorWarningLog(true, "Elbow", "Supply Air", "Bent");
+            Assert.False(ImportJobCommand.WriteErrorWarningLogToFile("Project1", Path.Combine(folder, "Missing", "Chosen.html")));
+            Assert.Empty(ImportJobCommand.ErrorLogger);
         }
 
         [Fact]
