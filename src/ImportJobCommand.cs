@@ -58,7 +58,7 @@ namespace MEPFabricationOpenJob
         /// the static counters and loggers on ImportJobCommand, because the framework creates and
         /// calls this object on its own.
         /// </summary>
-        public class FailurePreproccessor : IFailuresPreprocessor
+        public class FailurePreprocessor : IFailuresPreprocessor
         {
             public FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor)
             {
@@ -142,7 +142,7 @@ namespace MEPFabricationOpenJob
             UIDocument uidoc = commandData.Application.ActiveUIDocument;
             string results = string.Empty;
             string sResults = string.Empty;
-            int hangerError = 0;
+            int groupsWithParts = 0;
             // The counters are static, so they must be reset or the previous run's totals would
             // leak into this report.
             ImportJobCommand.OpenJobFailureCount = 0;
@@ -174,12 +174,12 @@ namespace MEPFabricationOpenJob
                                 // This assumes every member id resolves to an element.
                                 ids = group.GetMemberIds().Where(x => ImportJobCommand.Doc.GetElement(x).GetType() == typeof(FabricationPart)).ToList();
                                 if (ids.Count > 0)
-                                    hangerError++;
+                                    groupsWithParts++;
                             }
                         }
                         // The import is allowed only into a document with no fabrication parts,
                         // whether loose or grouped.
-                        if (collPartsInDoc.Count<Element>() + hangerError > 0)
+                        if (collPartsInDoc.Count<Element>() + groupsWithParts > 0)
                         {
                             results = "You cannot import a fabrication job into a project that contains fabrication parts. To continue, create a new project.";
                         }
@@ -203,7 +203,7 @@ namespace MEPFabricationOpenJob
                                     // before Start, because failure handling is read when the
                                     // transaction commits.
                                     FailureHandlingOptions failOption = transaction.GetFailureHandlingOptions();
-                                    failOption.SetFailuresPreprocessor(new FailurePreproccessor());
+                                    failOption.SetFailuresPreprocessor(new FailurePreprocessor());
                                     // Clearing after rollback keeps failures from an import that
                                     // rolled back from being shown again.
                                     failOption.SetClearAfterRollback(true);
