@@ -62,8 +62,7 @@ namespace MEPFabricationOpenJob
         {
             public FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor)
             {
-                IList<FailureMessageAccessor> ListOfFailures = new List<FailureMessageAccessor>();
-                ListOfFailures = failuresAccessor.GetFailureMessages();
+                IList<FailureMessageAccessor> ListOfFailures = failuresAccessor.GetFailureMessages();
                 List<ElementId> lstErrorElements = new List<ElementId>();
 
                 foreach (FailureMessageAccessor ListItem in ListOfFailures)
@@ -169,10 +168,9 @@ namespace MEPFabricationOpenJob
                             Group group = ImportJobCommand.Doc.GetElement(grp.Id) as Group;
                             if (group != null)
                             {
-                                List<ElementId> ids = new List<ElementId>();
                                 // Only the exact FabricationPart type matches, not derived types.
                                 // This assumes every member id resolves to an element.
-                                ids = group.GetMemberIds().Where(x => ImportJobCommand.Doc.GetElement(x).GetType() == typeof(FabricationPart)).ToList();
+                                List<ElementId> ids = group.GetMemberIds().Where(x => ImportJobCommand.Doc.GetElement(x).GetType() == typeof(FabricationPart)).ToList();
                                 if (ids.Count > 0)
                                     groupsWithParts++;
                             }
@@ -561,7 +559,7 @@ namespace MEPFabricationOpenJob
 
                                                 transaction.Commit();
                                             }
-                                            catch (Exception hostFail)
+                                            catch (Exception)
                                             {
                                                 transaction.RollBack();
                                             }
