@@ -762,17 +762,19 @@ namespace MEPFabricationOpenJob
                     HtmlText = HtmlText.Replace("placeholder-warnings", string.Empty);
 
                 File.WriteAllText(logFilePath, HtmlText);
-                // Clearing the loggers here keeps entries from being written into the next run's
-                // log.
-                ClearErrorLog();
                 blnRet = true;
             }
             catch (Exception ex)
             {
-                ClearErrorLog();
                 TaskDialog tdLog = new TaskDialog("Log File");
                 tdLog.MainInstruction = "The log file could not be written: " + ex.Message;
                 tdLog.Show();
+            }
+            finally
+            {
+                // Clearing the loggers here keeps entries from being written into the next run's
+                // log.
+                ClearErrorLog();
             }
 
             return blnRet;
